@@ -1,0 +1,26 @@
+using System;
+using System.Linq;
+using NodaTime;
+using NodaTimeHelper;
+
+namespace Example;
+
+public static class Program
+{
+	public static void Main(string[] args)
+	{
+		var ids = args.ToList();
+		Console.WriteLine(TZ.IanaTimeZoneProvider.VersionId);
+		if (ids.Remove("--list"))
+		{
+			foreach (var id in TZ.GetAllIanaTimezones()) Console.WriteLine(id);
+		}
+
+		var now = SystemClock.Instance.GetCurrentInstant();
+		foreach (var id in ids)
+		{
+			var tz = TZ.GetTzOrNull(id);
+			Console.WriteLine(tz is null ? $"{id} -> unknown" : $"{id} -> {tz.Id} {tz.GetUtcOffset(now)}");
+		}
+	}
+}

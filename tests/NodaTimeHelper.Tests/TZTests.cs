@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace NodaTimeHelper.Tests;
+
+// TZ is static: every test is in this one class, so none run in parallel, and each leaves the data folder as it found it.
+public class TZTests : IDisposable
+{
+	private const string Shipped = "tzdb2025c.nzd";
+
+	public void Dispose()
+	{
+		foreach (var file in Directory.EnumerateFiles(DataPathHelper.DataDirectory, "*.nzd"))
+		{
+			if (Path.GetFileName(file) != Shipped) File.Delete(file);
+		}
+		TZ.ReloadTimeZoneDescriptions();
+	}
+
+	private static Task Reload(bool async)
+	{
+		if (async) return TZ.ReloadTimeZoneDescriptionsAsync(default);
+		TZ.ReloadTimeZoneDescriptions();
+		return Task.CompletedTask;
+	}
+
+	[Fact]
+	public void DataFolderIsTheOutputsAndHoldsTheShippedFile()
+	{
+		var dir = DataPathHelper.DataDirectory;
+		Assert.Equal(Path.Combine(AppContext.BaseDirectory, "data"), dir);
+		Assert.Equal(Path.Combine(dir, Shipped), DataPathHelper.GetFilePath(Shipped));
+		Assert.Equal(Path.Combine(dir, "a", Shipped), DataPathHelper.GetFilePath("a", Shipped));
+		Assert.True(DataPathHelper.FileExists(Shipped));
+		Assert.False(DataPathHelper.FileExists("tzdb1999a.nzd"));
+	}
+
+	[Fact]
+	public void ResolvesIanaAndWindowsIds()
+	{
+		Assert.Equal("Europe/London", TZ.GetTzOrNull("Europe/London").Id);
+		Assert.Equal("America/New_York", TZ.GetTzOrNull("Eastern Standard Time").Id);
+		Assert.Null(TZ.GetTzOrNull("Nowhere/Else"));
+		Assert.Null(TZ.GetTzOrNull(" "));
+		Assert.Contains("Asia/Tokyo", TZ.GetAllIanaTimezones());
+	}
+
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public async Task ReloadDropsACorruptNewestFile(bool async)
+	{
+		var corrupt = DataPathHelper.GetFilePath("tzdb2099a.nzd");
+		File.WriteAllText(corrupt, "not a tzdb file");
+		await Reload(async);
+		Assert.False(File.Exists(corrupt));
+		Assert.Contains("2025c", TZ.IanaTimeZoneProvider.VersionId);
+	}
+}
