@@ -10,6 +10,14 @@ public static class Program
 	public static void Main(string[] args)
 	{
 		var ids = args.ToList();
+		var update = ids.IndexOf("--update");
+		if (update >= 0)
+		{
+			TZ.TzdbLatestUrl = ids[update + 1];
+			Console.WriteLine(TZ.CheckAndUpdateTimeZoneDescriptions());
+			ids.RemoveRange(update, 2);
+		}
+
 		Console.WriteLine(TZ.IanaTimeZoneProvider.VersionId);
 		if (ids.Remove("--list"))
 		{

@@ -89,6 +89,8 @@ public static class TZ
 
 	private static readonly SemaphoreSlim _ianaProviderLocker = new(1, 1);
 	private static volatile TzdbDateTimeZoneSource _ianaProvider;
+
+	public static string TzdbLatestUrl { get; set; } = "https://nodatime.org/tzdb/latest.txt";
 	
 	public static IDateTimeZoneSource IanaTimeZoneProvider
 	{
@@ -281,7 +283,7 @@ public static class TZ
 			var lastFileName = Path.GetFileName(GetLastTzdbFilePath());
 			using (var client = new WebClient())
 			{
-				var data = client.DownloadData("https://nodatime.org/tzdb/latest.txt");
+				var data = client.DownloadData(TzdbLatestUrl);
 				var url = Encoding.ASCII.GetString(data);
 				var fileName = Path.GetFileName(url);
 				if (lastFileName != fileName)
@@ -311,7 +313,7 @@ public static class TZ
 			var lastFileName = Path.GetFileName(GetLastTzdbFilePath());
 			using (var client = new WebClient())
 			{
-				var data = await client.DownloadDataTaskAsync("https://nodatime.org/tzdb/latest.txt").ConfigureAwait(false);
+				var data = await client.DownloadDataTaskAsync(TzdbLatestUrl).ConfigureAwait(false);
 				var url = Encoding.ASCII.GetString(data);
 				var fileName = Path.GetFileName(url);
 				if (lastFileName != fileName)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -10,6 +11,10 @@ namespace NodaTimeHelper.Tests;
 public class TZTests : IDisposable
 {
 	private const string Shipped = "tzdb2025c.nzd";
+	private const string Unreachable = "http://localhost:1/tzdb/latest.txt";
+	private static readonly HttpListener Server = TzdbServer.Program.Start("http://localhost:5081/tzdb/");
+
+	public TZTests() => TZ.TzdbLatestUrl = Server.Prefixes.Single() + "latest.txt";
 
 	public void Dispose()
 	{
@@ -25,6 +30,11 @@ public class TZTests : IDisposable
 		if (async) return TZ.ReloadTimeZoneDescriptionsAsync(default);
 		TZ.ReloadTimeZoneDescriptions();
 		return Task.CompletedTask;
+	}
+
+	private static Task<bool> Update(bool async)
+	{
+		return async ? TZ.CheckAndUpdateTimeZoneDescriptionsAsync() : Task.FromResult(TZ.CheckAndUpdateTimeZoneDescriptions());
 	}
 
 	[Fact]
@@ -58,5 +68,26 @@ public class TZTests : IDisposable
 		await Reload(async);
 		Assert.False(File.Exists(corrupt));
 		Assert.Contains("2025c", TZ.IanaTimeZoneProvider.VersionId);
+	}
+
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public async Task UpdateDownloadsAndLoadsTheServersNewestFile(bool async)
+	{
+		Assert.True(await Update(async));
+		Assert.True(DataPathHelper.FileExists("tzdb2026f.nzd"));
+		Assert.Contains("2026f", TZ.IanaTimeZoneProvider.VersionId);
+	}
+
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public async Task UpdateFromAnUnreachableServerKeepsTheProvider(bool async)
+	{
+		TZ.TzdbLatestUrl = Unreachable;
+		var provider = TZ.IanaTimeZoneProvider;
+		Assert.False(await Update(async));
+		Assert.Same(provider, TZ.IanaTimeZoneProvider);
 	}
 }
