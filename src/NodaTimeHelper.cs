@@ -266,12 +266,16 @@ public static class TZ
 
 	public static bool CheckAndUpdateTimeZoneDescriptions()
 	{
-		return LoadTimeZoneDescriptionsFromFtp();
+		if (!LoadTimeZoneDescriptionsFromFtp()) return false;
+		ReloadTimeZoneDescriptions();
+		return true;
 	}
 
-	public static Task<bool> CheckAndUpdateTimeZoneDescriptionsAsync()
+	public static async Task<bool> CheckAndUpdateTimeZoneDescriptionsAsync()
 	{
-		return LoadTimeZoneDescriptionsFromFtpAsync();
+		if (!await LoadTimeZoneDescriptionsFromFtpAsync().ConfigureAwait(false)) return false;
+		await ReloadTimeZoneDescriptionsAsync(CancellationToken.None).ConfigureAwait(false);
+		return true;
 	}
 
 	private static bool LoadTimeZoneDescriptionsFromFtp()
@@ -293,7 +297,6 @@ public static class TZ
 				}
 			}
 
-			ReloadTimeZoneDescriptions();
 			return true;
 		}
 		catch (Exception ex)
@@ -323,7 +326,6 @@ public static class TZ
 				}
 			}
 
-			ReloadTimeZoneDescriptions();
 			return true;
 		}
 

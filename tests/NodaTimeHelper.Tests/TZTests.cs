@@ -11,6 +11,7 @@ namespace NodaTimeHelper.Tests;
 public class TZTests : IDisposable
 {
 	private const string Shipped = "tzdb2025c.nzd";
+	private static readonly string Aside = Path.Combine(AppContext.BaseDirectory, Shipped);
 	private const string Unreachable = "http://localhost:1/tzdb/latest.txt";
 	private static readonly HttpListener Server = TzdbServer.Program.Start("http://localhost:5081/tzdb/");
 
@@ -18,11 +19,19 @@ public class TZTests : IDisposable
 
 	public void Dispose()
 	{
+		if (File.Exists(Aside)) File.Move(Aside, DataPathHelper.GetFilePath(Shipped));
 		foreach (var file in Directory.EnumerateFiles(DataPathHelper.DataDirectory, "*.nzd"))
 		{
 			if (Path.GetFileName(file) != Shipped) File.Delete(file);
 		}
 		TZ.ReloadTimeZoneDescriptions();
+	}
+
+	private static string PutCorruptFile()
+	{
+		var corrupt = DataPathHelper.GetFilePath("tzdb2099a.nzd");
+		File.WriteAllText(corrupt, "not a tzdb file");
+		return corrupt;
 	}
 
 	private static Task Reload(bool async)
@@ -63,8 +72,7 @@ public class TZTests : IDisposable
 	[InlineData(true)]
 	public async Task ReloadDropsACorruptNewestFile(bool async)
 	{
-		var corrupt = DataPathHelper.GetFilePath("tzdb2099a.nzd");
-		File.WriteAllText(corrupt, "not a tzdb file");
+		var corrupt = PutCorruptFile();
 		await Reload(async);
 		Assert.False(File.Exists(corrupt));
 		Assert.Contains("2025c", TZ.IanaTimeZoneProvider.VersionId);
@@ -89,5 +97,28 @@ public class TZTests : IDisposable
 		var provider = TZ.IanaTimeZoneProvider;
 		Assert.False(await Update(async));
 		Assert.Same(provider, TZ.IanaTimeZoneProvider);
+	}
+
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public async Task ReloadWithNoGoodFileDownloadsTheServersNewest(bool async)
+	{
+		File.Move(DataPathHelper.GetFilePath(Shipped), Aside);
+		PutCorruptFile();
+		await Reload(async);
+		Assert.True(DataPathHelper.FileExists("tzdb2026f.nzd"));
+		Assert.Contains("2026f", TZ.IanaTimeZoneProvider.VersionId);
+	}
+
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public async Task ReloadWithNoGoodFileAndAnUnreachableServerThrows(bool async)
+	{
+		File.Move(DataPathHelper.GetFilePath(Shipped), Aside);
+		PutCorruptFile();
+		TZ.TzdbLatestUrl = Unreachable;
+		await Assert.ThrowsAsync<ApplicationException>(() => Reload(async));
 	}
 }
