@@ -61,7 +61,7 @@ public static class DataPathHelper
 			}
 		}
 
-		throw new FileNotFoundException("Cannot locate data directory.");
+		return Path.Combine(AppContext.BaseDirectory, "data");
 	}
 
 	public static string GetFilePath(string fileName)
@@ -288,7 +288,7 @@ public static class TZ
 			using (var client = new WebClient())
 			{
 				var data = client.DownloadData(TzdbLatestUrl);
-				var url = Encoding.ASCII.GetString(data);
+				var url = Encoding.ASCII.GetString(data).Trim();
 				var fileName = Path.GetFileName(url);
 				if (lastFileName != fileName)
 				{
@@ -317,7 +317,7 @@ public static class TZ
 			using (var client = new WebClient())
 			{
 				var data = await client.DownloadDataTaskAsync(TzdbLatestUrl).ConfigureAwait(false);
-				var url = Encoding.ASCII.GetString(data);
+				var url = Encoding.ASCII.GetString(data).Trim();
 				var fileName = Path.GetFileName(url);
 				if (lastFileName != fileName)
 				{

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -79,13 +80,40 @@ public class TZTests : IDisposable
 	}
 
 	[Theory]
-	[InlineData(false)]
-	[InlineData(true)]
-	public async Task UpdateDownloadsAndLoadsTheServersNewestFile(bool async)
+	[InlineData(false, false)]
+	[InlineData(true, false)]
+	[InlineData(false, true)]
+	[InlineData(true, true)]
+	public async Task UpdateDownloadsAndLoadsTheServersNewestFile(bool async, bool lineBreak)
 	{
+		if (lineBreak)
+		{
+			// A latest.txt whose body ends with a line break.
+			var latest = Path.Combine(AppContext.BaseDirectory, "latest.txt");
+			File.WriteAllText(latest, Server.Prefixes.Single() + "tzdb2026f.nzd\n");
+			TZ.TzdbLatestUrl = new Uri(latest).AbsoluteUri;
+		}
 		Assert.True(await Update(async));
 		Assert.True(DataPathHelper.FileExists("tzdb2026f.nzd"));
 		Assert.Contains("2026f", TZ.IanaTimeZoneProvider.VersionId);
+	}
+
+	[Fact]
+	public void FirstRunWithAnEmptyDataFolderDownloadsTheServersNewest()
+	{
+		var dir = Directory.CreateTempSubdirectory().FullName;
+		Directory.CreateDirectory(Path.Combine(dir, "data"));
+		foreach (var file in new[] { "Example.dll", "Example.runtimeconfig.json", "NodaTimeHelper.dll", "NodaTime.dll", "Serilog.dll" })
+		{
+			File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(dir, file));
+		}
+		var run = Process.Start(new ProcessStartInfo("dotnet", ["Example.dll", "--update", TZ.TzdbLatestUrl])
+			{ WorkingDirectory = dir, RedirectStandardOutput = true });
+		var output = run.StandardOutput.ReadToEnd();
+		run.WaitForExit();
+		Directory.Delete(dir, true);
+		Assert.StartsWith("True", output);
+		Assert.Contains("2026f", output);
 	}
 
 	[Theory]
